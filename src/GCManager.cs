@@ -78,7 +78,7 @@ namespace SolviLix.Platform.SF.GCManager
                 // so removals run in their own transactions.
                 using (var tx = this.StateManager.CreateTransaction())
                 {
-                    IAsyncEnumerable<KeyValuePair<string, string>> enumerable =
+                    Microsoft.ServiceFabric.Data.IAsyncEnumerable<KeyValuePair<string, string>> enumerable =
                         await actorIDsDict.CreateEnumerableAsync(tx);
 
                     var enumerator = enumerable.GetAsyncEnumerator();
