@@ -81,7 +81,7 @@ namespace SolviLix.Platform.SF.GCManager
                     Microsoft.ServiceFabric.Data.IAsyncEnumerable<KeyValuePair<string, string>> enumerable =
                         await actorIDsDict.CreateEnumerableAsync(tx);
 
-                    var enumerator = enumerable.GetAsyncEnumerator();
+                    using var enumerator = enumerable.GetAsyncEnumerator();
                     while (await enumerator.MoveNextAsync(cancellationToken))
                     {
                         actorIDs.Add(enumerator.Current.Key);

@@ -148,7 +148,7 @@ namespace Microsoft.ServiceFabric.Data
         IAsyncEnumerator<T> GetAsyncEnumerator();
     }
 
-    public interface IAsyncEnumerator<T>
+    public interface IAsyncEnumerator<T> : IDisposable
     {
         T Current { get; }
         Task<bool> MoveNextAsync(CancellationToken cancellationToken);
@@ -191,6 +191,7 @@ namespace Microsoft.ServiceFabric.Data.Collections
         public T Current => entries.Current;
         public IAsyncEnumerator<T> GetAsyncEnumerator() => this;
         public Task<bool> MoveNextAsync(CancellationToken cancellationToken) => Task.FromResult(entries.MoveNext());
+        public void Dispose() => entries.Dispose();
     }
 }
 
